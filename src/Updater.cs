@@ -17,9 +17,9 @@ namespace RenbeZa
     public static class Updater
     {
 		static readonly HttpClient Http = CreateHttp();
-        public const string Cdn = "https://cdn.updates.example/game-downloads/";
-        public const string ManifestUrl = "https://cdn.updates.example/game-downloads/manifests/stable.json";
-        public const string CheckUrl = "https://cdn.updates.example/game-downloads/manifests/cdn-check.json";
+        public static readonly string Cdn = Environment.GetEnvironmentVariable("PRINOVO_CDN") ?? "https://cdn.updates.example/game-downloads/";
+        public static readonly string ManifestUrl = Cdn + "manifests/stable.json";
+        public static readonly string CheckUrl = Cdn + "manifests/cdn-check.json";
         internal const string TrustedPublicKey = "<RSAKeyValue><Modulus>2+8fTuRb2Woi5nJwke79aNtPgQD0fsps9JbgjrRc9RBdysB4fNR6cwU53PgNSU2EqVsDYSHLxkT2iahhQqJC466qGWeLkWwDTZ9zlRUcFi3ZPz+8ZTQjnvFU/43gOUrtfqjaD5h/b1sIF3CO6PfHDz/Xgfp29J6zMq65xGxFLMgfKHkB6nncXdT1mDNc7zOZeyuDzDsSkf7sg12DlWNzkGYYCUy4+0gi8/rykvnZmdyz+jNmbSc3UFX4LDFDOPFQUJw4Sd7xY6C6ARBxqrGEbYFgqYvM6Q4h91dJ/Xy7AZxO2JRVMYzawCXK/r5cErZqZPAcQbshPjOqsUSbHzMWT7fXHoKTb8wrKyfcuSqm7Gh+Sx0BJUey6FTQj54S4JHJrgFmU5hPsFdNNmHsbOdMNdkjWyFdGpEn6Tea3jt3F6T1uFJTic0iL95AIG+72JqZ5JFKEkhxWNitdGsr50gwEJQJLQcpF3qCUVEmSTr7bEkjpXX1x6cAFWfGItS/VRtR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         const int ManifestLimit = 8 * 1024 * 1024;
 
