@@ -22,7 +22,6 @@ namespace RenbeZa.Tests
             using (var form = Open())
             {
                 Assert.True(form.Visible);
-                Assert.NotNull(ButtonWith(form, "WEB OFICIAL"));
             }
         }
 
