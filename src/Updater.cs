@@ -45,8 +45,7 @@ namespace RenbeZa
         public static async Task<bool> CheckCdn(CancellationToken ct)
         {
             var text = await GetText(CheckUrl, 4096, ct).ConfigureAwait(false);
-            var serializer = Json();
-            var dict = serializer.Deserialize<Dictionary<string,object>>(text);
+            var dict = Json().Deserialize<Dictionary<string,object>>(text);
             // A missing field yields false rather than an exception.
             return dict.TryGetValue("status", out object s) && Convert.ToString(s) == "ok"
                 && dict.TryGetValue("service", out object sv) 
@@ -83,7 +82,7 @@ namespace RenbeZa
 			// Only FetchManifest requires a three-number version and an object key of exactly
 			// patches/<version>/<path>. For example, version 1.4.2 and path data/a.bin must map to
 			// patches/1.4.2/data/a.bin, so an entry can't point at another release's objects.
-			if (!Regex.IsMatch(manifest.version, "^[0-9]+\\.[0-9]+\\.[0-9]+$") || !Version.TryParse(manifest.version, out Version ignored) ||
+			if (!Regex.IsMatch(manifest.version, "^[0-9]+\\.[0-9]+\\.[0-9]+$") || !Version.TryParse(manifest.version, out _) ||
 				manifest.files.Any(f => f.objectKey != "patches/" + manifest.version + "/" + f.path)) throw new InvalidDataException("Invalid production release or object key.");
             return manifest;
         }
@@ -320,7 +319,7 @@ namespace RenbeZa
             if (Scan(root,parsed,null,CancellationToken.None).Missing.Count != 1) throw new Exception("Missing file test failed.");
             // Installing moves the fixture into system/, so the second scan should find nothing
             // missing.
-            var target=TargetPath(root,entry.path); InstallVerified(fixture,target,entry);
+            InstallVerified(fixture,TargetPath(root,entry.path),entry);
             if (Scan(root,parsed,null,CancellationToken.None).Missing.Count != 0) throw new Exception("Integrity test failed.");
             {
                 bool rejected=false; try { ValidatePath("../outside.bin"); } catch(InvalidDataException) { rejected=true; }
